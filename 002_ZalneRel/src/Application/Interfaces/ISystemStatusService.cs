@@ -1,0 +1,8 @@
+using ZalneRel.Application.Contracts.System;
+
+namespace ZalneRel.Application.Interfaces;
+
+public interface ISystemStatusService
+{
+    SystemStatusDto GetSystemStatus();
+}

@@ -1,0 +1,11 @@
+using ZalneRel.Application.Contracts.Timetables;
+
+namespace ZalneRel.Application.Interfaces;
+
+public interface ITimetableLostTimeService
+{
+    Task<LostTimeOperationResultDto> MarkLostTimeAsync(
+        MarkLostTimeRequestDto request,
+        IList<TimetableEntryDto> entries,
+        CancellationToken cancellationToken = default);
+}

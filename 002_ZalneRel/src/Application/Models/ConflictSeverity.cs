@@ -1,0 +1,8 @@
+namespace ZalneRel.Application.Models;
+
+public enum ConflictSeverity
+{
+    Information,
+    Warning,
+    Error
+}
