@@ -153,10 +153,10 @@ public class CourseTimetablePdfDocument : IDocument
                 // their input order because OrderBy is stable.
                 foreach (var row in _rows.OrderBy(x => x.EntryDate).ThenBy(x => x.SlotNumber))
                 {
-                    // Only an EntryType of "FixedEvent", in any letter case, counts as fixed;
-                    // every other value, including an empty string, is shown as LESSON with the
-                    // blue colours.
-                    var isFixed = row.EntryType.Equals("FixedEvent", StringComparison.OrdinalIgnoreCase);
+                    // Only an EntryType of "Fixed" (ScheduleEntryType.Fixed), in any letter case,
+                    // counts as fixed; every other value, including an empty string, is shown as
+                    // LESSON with the blue colours.
+                    var isFixed = row.EntryType.Equals("Fixed", StringComparison.OrdinalIgnoreCase);
                     var background = isFixed ? "#FFE8E8" : "#EEF7FF";
                     var foreground = isFixed ? "#B42318" : "#1D4ED8";
 
