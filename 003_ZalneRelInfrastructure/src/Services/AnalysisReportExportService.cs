@@ -1,9 +1,14 @@
+using System.Text.Json;
 using ZalneRel.Application.Interfaces;
+using ZalneRel.Application.Models;
+using ZalneRel.Application.Services;
 
 namespace ZalneRel.Infrastructure.Services;
 
-public sealed class AnalysisReportExportService
+public sealed class AnalysisReportExportService : IAnalysisReportExportService
 {
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
+
     private readonly IDatabaseMaintenanceService _databaseMaintenanceService;
 
     public AnalysisReportExportService(IDatabaseMaintenanceService databaseMaintenanceService)
@@ -30,4 +35,13 @@ public sealed class AnalysisReportExportService
         await File.WriteAllTextAsync(fullPath, content ?? string.Empty, System.Text.Encoding.UTF8, cancellationToken);
         return fullPath;
     }
+
+    /// <summary>
+    /// The report as indented JSON, written through ExportTextReportAsync.
+    /// </summary>
+    public Task<string> ExportConflictReportJsonAsync(TimetableConflictReport report, CancellationToken cancellationToken = default)
+        => ExportTextReportAsync($"conflict-report-week{report.AcademicWeekNumber}", JsonSerializer.Serialize(report, JsonOptions), cancellationToken);
+
+    public Task<string> ExportInstructorWorkloadReportJsonAsync(InstructorWorkloadReport report, CancellationToken cancellationToken = default)
+        => ExportTextReportAsync($"instructor-workload-week{report.AcademicWeekNumber}", JsonSerializer.Serialize(report, JsonOptions), cancellationToken);
 }

@@ -1,8 +1,11 @@
+using System.Text;
 using ZalneRel.Application.Interfaces;
+using ZalneRel.Application.Models;
+using ZalneRel.Application.Services;
 
 namespace ZalneRel.Infrastructure.Services;
 
-public sealed class AnalysisReportPdfExportService
+public sealed class AnalysisReportPdfExportService : IAnalysisReportPdfExportService
 {
     private readonly IDatabaseMaintenanceService _databaseMaintenanceService;
 
@@ -27,5 +30,32 @@ public sealed class AnalysisReportPdfExportService
         var fullPath = Path.Combine(runtimeFolder, $"{safeName}.pdf");
         await File.WriteAllTextAsync(fullPath, content ?? string.Empty, System.Text.Encoding.UTF8, cancellationToken);
         return fullPath;
+    }
+
+    /// <summary>
+    /// The report as readable lines, written through ExportPseudoPdfAsync.
+    /// </summary>
+    public Task<string> ExportConflictReportPdfAsync(TimetableConflictReport report, CancellationToken cancellationToken = default)
+    {
+        var text = new StringBuilder()
+            .AppendLine($"Conflict report - {report.CourseName} - week {report.AcademicWeekNumber}")
+            .AppendLine($"Generated (UTC): {report.GeneratedAtUtc:yyyy-MM-dd HH:mm:ss}")
+            .AppendLine($"Conflicts: {report.TotalConflicts} (errors {report.ErrorCount}, warnings {report.WarningCount}, information {report.InfoCount})");
+        foreach (var item in report.Items)
+            text.AppendLine($"- [{item.Severity}] {item.Message}");
+
+        return ExportPseudoPdfAsync($"conflict-report-week{report.AcademicWeekNumber}", text.ToString(), cancellationToken);
+    }
+
+    public Task<string> ExportInstructorWorkloadReportPdfAsync(InstructorWorkloadReport report, CancellationToken cancellationToken = default)
+    {
+        var text = new StringBuilder()
+            .AppendLine($"Instructor workload - {report.CourseName} - week {report.AcademicWeekNumber}")
+            .AppendLine($"Generated (UTC): {report.GeneratedAtUtc:yyyy-MM-dd HH:mm:ss}")
+            .AppendLine($"Instructors: {report.TotalInstructors}, lessons: {report.TotalLessons}, hours: {report.TotalHours:0.##}");
+        foreach (var item in report.Items)
+            text.AppendLine($"- {item.InstructorName}: {item.TotalLessons} lessons, {item.TotalHours:0.##} h, {item.DistinctCourses} courses, {item.DistinctRooms} rooms, busiest day {item.BusiestDayName}");
+
+        return ExportPseudoPdfAsync($"instructor-workload-week{report.AcademicWeekNumber}", text.ToString(), cancellationToken);
     }
 }

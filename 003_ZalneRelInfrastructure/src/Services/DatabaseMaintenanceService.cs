@@ -16,13 +16,13 @@ namespace ZalneRel.Infrastructure.Services
 
         public DatabaseMaintenanceService()
         {
-            // All other paths derive from this folder, so moving it moves the database, backups
-            // and logs together.
+            // Backups and logs derive from this folder; the database is the legacy file that
+            // DatabasePaths keeps in the same folder.
             _runtimeFolderPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "ZalneRel");
 
-            _databasePath = Path.Combine(_runtimeFolderPath, "zalnerel.db");
+            _databasePath = Data.DatabasePaths.DatabaseFullPath;
             _backupsFolderPath = Path.Combine(_runtimeFolderPath, "Backups");
             _logsFolderPath = Path.Combine(_runtimeFolderPath, "Logs");
 
