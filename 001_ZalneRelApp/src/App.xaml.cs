@@ -121,6 +121,9 @@ public partial class App : System.Windows.Application
                     return;
                 }
 
+                // Activation saved a new profile; the copy loaded above is stale.
+                profile = licenseStore.Load();
+
                 splash = new SplashScreenWindow();
                 splash.SetStage("Loading main interface...", "Resolving the main window and finalizing the desktop shell.");
                 splash.Show();
@@ -148,10 +151,10 @@ public partial class App : System.Windows.Application
                 try { machineId = fingerprint.GetMachineId(); } catch { }
 
                 var changes = await cloudSync.GetChangesAsync(
-                    org: licOrg,
-                    since: lastCheck,
+                    organization: licOrg,
+                    sinceUtc: lastCheck,
                     licenseKey: profile.LicenseCode,
-                    machineId: machineId);
+                    machineFingerprint: machineId);
 
                 if (changes.Count > 0)
                 {

@@ -20,6 +20,9 @@ internal static class AppDataFolders
         // GetFolderPath gives an empty path for a folder that does not exist yet.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "local")).FullName);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "roaming")).FullName);
+        // The secret that the licence server's replies would be signed with; no reply of the
+        // licence stand-in is signed.
+        Environment.SetEnvironmentVariable("GALMEVIK_HMAC_SECRET", "test-only-secret");
     }
 
     public static string RepositoryFile(string relativePath)

@@ -3,12 +3,83 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using ZalneRel.App.Services.Licensing;
 
 namespace ZalneRel.App.Services;
 
 public sealed class LicenseKeyService
 {
     private const string LicensePrefix = "GALMEVIK1";
+
+    private readonly LicenseServerClient _licenseServerClient;
+    private readonly LicenseProfileStore _licenseProfileStore;
+    private readonly MachineFingerprintService _machineFingerprintService;
+
+    public LicenseKeyService(
+        LicenseServerClient licenseServerClient,
+        LicenseProfileStore licenseProfileStore,
+        MachineFingerprintService machineFingerprintService)
+    {
+        _licenseServerClient = licenseServerClient;
+        _licenseProfileStore = licenseProfileStore;
+        _machineFingerprintService = machineFingerprintService;
+    }
+
+    /// <summary>
+    /// Checks the code locally, then sends only the code and this machine's id to the licence
+    /// server. The licence profile is saved only when the server both accepts the code and its
+    /// signed reply is confirmed.
+    /// </summary>
+    public async Task<ActivationOutcome> ActivateAsync(string licenseCode)
+    {
+        var code = Normalize(licenseCode);
+        if (!IsValid(code, string.Empty, out var validationMessage))
+        {
+            return new ActivationOutcome { Success = false, Status = "invalid", Message = validationMessage };
+        }
+
+        var machineId = _machineFingerprintService.GetMachineId();
+        var outcome = await _licenseServerClient.ActivateAsync(code, machineId);
+        if (!outcome.Success || !outcome.ServerConfirmed)
+        {
+            ClientLogService.Write($"[WARN] Activation refused: [{outcome.Status}] {outcome.Message}");
+            return outcome;
+        }
+
+        var now = DateTime.UtcNow;
+        var profile = _licenseProfileStore.Load();
+        profile.IsActivated = true;
+        profile.LicenseCode = code;
+        profile.ActivatedAtUtc = now;
+        profile.LastSuccessfulOnlineCheckUtc = now;
+        profile.LastKnownMachineFingerprint = machineId;
+        _licenseProfileStore.Save(profile);
+        return outcome;
+    }
+
+    /// <summary>
+    /// True only when the stored profile is activated, its code is valid here and the licence
+    /// server confirms it for this machine.
+    /// </summary>
+    public async Task<bool> ValidateAsync()
+    {
+        var profile = _licenseProfileStore.Load();
+        if (!profile.IsActivated || !IsValid(profile.LicenseCode, profile.Organization, out _))
+        {
+            return false;
+        }
+
+        var outcome = await _licenseServerClient.ActivateAsync(profile.LicenseCode, _machineFingerprintService.GetMachineId());
+        if (!outcome.Success || !outcome.ServerConfirmed)
+        {
+            return false;
+        }
+
+        profile.LastSuccessfulOnlineCheckUtc = DateTime.UtcNow;
+        profile.LastHeartbeatUtc = profile.LastSuccessfulOnlineCheckUtc;
+        _licenseProfileStore.Save(profile);
+        return true;
+    }
 
     public bool IsValid(string licenseCode, string organization, out string validationMessage)
     {
@@ -119,7 +190,7 @@ public sealed class LicenseKeyService
     public string BuildVisualFormatHint(string organization)
         => "GALMEVIK1.<signed-payload>.<signature>";
 
-    private static string? ResolvePublicKeyPath()
+    internal static string? ResolvePublicKeyPath()
     {
         var candidates = new[]
         {
@@ -132,7 +203,7 @@ public sealed class LicenseKeyService
         return candidates.FirstOrDefault(File.Exists);
     }
 
-    private static byte[] Base64UrlDecode(string input)
+    internal static byte[] Base64UrlDecode(string input)
     {
         var padded = input.Replace('-', '+').Replace('_', '/');
         switch (padded.Length % 4)
