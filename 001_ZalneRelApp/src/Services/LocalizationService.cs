@@ -41,7 +41,7 @@ public static class LocalizationService
         if (language != LanguageEn && language != LanguageIt) language = LanguageIt;
         Current = language;
 
-        var app = Application.Current;
+        var app = System.Windows.Application.Current;
         if (app is null) return;
 
         var newUri = language == LanguageEn ? EnUri : ItUri;
@@ -70,7 +70,7 @@ public static class LocalizationService
     {
         try
         {
-            if (Application.Current?.TryFindResource(key) is string s)
+            if (System.Windows.Application.Current?.TryFindResource(key) is string s)
                 return s;
         }
         catch { }
