@@ -261,7 +261,7 @@ public partial class CourseWizardPage : Page
                     OrderIndex = order++,
                     StudentCount = c.StudentCount,
                     DailySlotsJson = System.Text.Json.JsonSerializer.Serialize(
-                        c.Slots.Select(x => new { x.Slot, x.From, x.To }))
+                        c.Slots.Select(x => new { slot = x.Slot, from = x.From, to = x.To }))
                 });
             }
 

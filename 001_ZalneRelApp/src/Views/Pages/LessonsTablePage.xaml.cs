@@ -66,9 +66,9 @@ public partial class LessonsTablePage : System.Windows.Controls.Page
             // empty id means no course filter.
             if (CourseCombo.SelectedItem is CourseInstance ci && ci.CourseInstanceId != Guid.Empty) q = q.Where(x => x.CourseInstanceId == ci.CourseInstanceId);
             if (SubjectCombo.SelectedItem is Subject s && s.SubjectId != Guid.Empty) q = q.Where(x => x.SubjectId == s.SubjectId);
-            // The status filter compares the item's display text with LessonStatus, so the combo
-            // labels must match the stored values exactly.
-            if (StatusCombo.SelectedItem is System.Windows.Controls.ComboBoxItem cb && cb.Content is string stSel && stSel != "(tutti)") q = q.Where(x => x.LessonStatus == stSel);
+            // The status filter compares the item's Tag, the stored LessonStatus value, with
+            // LessonStatus; "(tutti)" has no Tag and applies no filter.
+            if (StatusCombo.SelectedItem is System.Windows.Controls.ComboBoxItem cb && cb.Tag is string stSel) q = q.Where(x => x.LessonStatus == stSel);
 
             // Sorting happens before the cap, so at most 2000 rows are shown, the earliest by date
             // and slot.

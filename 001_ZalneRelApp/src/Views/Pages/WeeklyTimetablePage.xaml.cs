@@ -1,12 +1,16 @@
 using System.Windows;
 using System.Windows.Controls;
 using ZalneRel.App.Controls;
+using ZalneRel.App.Services.Pdf;
+using ZalneRel.App.Views.Dialogs;
 using ZalneRel.Application.Contracts.Timetables;
+using ZalneRel.Application.Interfaces;
 using ZalneRel.Application.Services;
 using ZalneRel.Domain.Entities;
 using ZalneRel.Domain.Enums;
 using ZalneRel.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Win32;
 
 namespace ZalneRel.App.Views.Pages;
 
@@ -14,6 +18,7 @@ public partial class WeeklyTimetablePage : Page
 {
     private readonly IDbContextFactory<ZalneRelDbContext> _dbContextFactory;
     private readonly TimetableGenerationService _generationService;
+    private readonly ITimetableLostTimeService _lostTimeService;
 
     private List<CourseInstance> _courses = [];
     private List<TimetableEntryDto> _currentEntries = [];
@@ -24,11 +29,13 @@ public partial class WeeklyTimetablePage : Page
 
     public WeeklyTimetablePage(
         IDbContextFactory<ZalneRelDbContext> dbContextFactory,
-        TimetableGenerationService generationService)
+        TimetableGenerationService generationService,
+        ITimetableLostTimeService lostTimeService)
     {
         InitializeComponent();
         _dbContextFactory = dbContextFactory;
         _generationService = generationService;
+        _lostTimeService = lostTimeService;
 
         Loaded += WeeklyTimetablePage_Loaded;
         VisualGrid.EntryClicked += VisualGrid_EntryClicked;
@@ -141,11 +148,13 @@ public partial class WeeklyTimetablePage : Page
             var weekEndDate = weekStartDate.AddDays(4);
 
             // This loads entries for every course in the week, not just the selected one, so the
-            // generator can see instructor and room clashes across courses.
+            // generator can see instructor and room clashes across courses. This course's own
+            // lessons are left out, because the save below replaces them.
             var existingEntriesInWeek = await dbContext.ScheduleEntries
                 .Include(x => x.LessonDefinition)
                     .ThenInclude(x => x!.PreferredRoom)
                 .Where(x => x.EntryDate.Date >= weekStartDate && x.EntryDate.Date <= weekEndDate)
+                .Where(x => !(x.CourseInstanceId == course.CourseInstanceId && x.EntryType == ScheduleEntryType.Lesson))
                 .ToListAsync();
 
             var request = BuildGenerationRequest(
@@ -898,9 +907,113 @@ public partial class WeeklyTimetablePage : Page
         return (selectedStart.Value, selectedEnd.Value);
     }
 
+    /// <summary>
+    /// Exports the shown week as it is on screen: the selected course and week, the current
+    /// entries and slots.
+    /// </summary>
     private void ExportPdfButton_Click(object sender, RoutedEventArgs e)
     {
-        MessageBox.Show("PDF export will be connected after the timetable engine stabilization step.");
+        try
+        {
+            if (_currentEntries.Count == 0 ||
+                CourseComboBox.SelectedItem is not CourseComboRow selectedCourseRow ||
+                WeekComboBox.SelectedItem is not WeekComboRow selectedWeekRow)
+            {
+                MessageBox.Show("Nothing to export yet: generate the timetable first.", "Export PDF", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            var saveDialog = new SaveFileDialog
+            {
+                Title = "Export weekly timetable PDF",
+                Filter = "PDF files (*.pdf)|*.pdf",
+                FileName = $"Weekly_Timetable_Week{selectedWeekRow.WeekNumber}.pdf"
+            };
+
+            if (saveDialog.ShowDialog() != true)
+                return;
+
+            new WeeklyTimetablePdfExporter().Export(
+                saveDialog.FileName,
+                selectedCourseRow.DisplayName,
+                selectedWeekRow.DisplayName,
+                _currentEntries,
+                _currentTimeSlots);
+
+            MessageBox.Show($"PDF exported successfully: {saveDialog.FileName}", "Export PDF", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "PDF Export Error", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+
+    /// <summary>
+    /// Marks the selected lesson lost with the dialog's recovery mode, on the shown entries, and
+    /// records the lost minutes in LostTimeLogs.
+    /// </summary>
+    private async void MarkLostTimeButton_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var course = GetSelectedCourse();
+            if (_selectedEntry is null || course is null || WeekComboBox.SelectedItem is not WeekComboRow selectedWeekRow)
+            {
+                MessageBox.Show("Select a lesson card first.", "Mark Lost Time", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            var dialog = new MarkLostTimeDialog { Owner = Window.GetWindow(this) };
+            if (dialog.ShowDialog() != true)
+                return;
+
+            var entry = _selectedEntry;
+            var result = await _lostTimeService.MarkLostTimeAsync(
+                new MarkLostTimeRequestDto
+                {
+                    SelectedEntries = [new LostTimeSelectedEntryDto { TimetableEntryId = entry.Id }],
+                    RecoveryMode = dialog.RecoveryMode
+                },
+                _currentEntries);
+
+            if (!result.Success)
+            {
+                MessageBox.Show(result.Message, "Mark Lost Time", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            if (result.LostEntryIds.Count > 0)
+            {
+                await using var dbContext = await _dbContextFactory.CreateDbContextAsync();
+                foreach (var lost in _currentEntries.Where(x => result.LostEntryIds.Contains(x.Id)))
+                {
+                    dbContext.LostTimeLogs.Add(new LostTimeLog
+                    {
+                        LostTimeLogId = Guid.NewGuid(),
+                        CourseInstanceId = course.CourseInstanceId,
+                        Date = ResolveDateFromAcademicDay(selectedWeekRow.WeekStartDate, lost.Day),
+                        MinutesLost = Math.Max(1, lost.DurationSlots) * course.LessonDurationMinutes,
+                        Reason = dialog.Reason
+                    });
+                }
+
+                await dbContext.SaveChangesAsync();
+            }
+
+            RefreshVisualState();
+            UpdateSelectionPanel(entry);
+
+            var summary = $"Marked as lost: {result.MarkedAsLostCount}, recovery planned: {result.RecoveryPlannedCount}, manual recovery: {result.ManualCount}.";
+            MessageBox.Show(
+                result.Warnings.Count == 0 ? summary : summary + Environment.NewLine + string.Join(Environment.NewLine, result.Warnings),
+                "Mark Lost Time",
+                MessageBoxButton.OK,
+                result.Warnings.Count == 0 ? MessageBoxImage.Information : MessageBoxImage.Warning);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.ToString(), "Mark Lost Time error", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private sealed class CourseComboRow
