@@ -21,7 +21,7 @@ namespace ZalneRel.Infrastructure
 
         public static string GetDatabasePath()
         {
-            return System.IO.Path.Combine(GetDatabaseDirectory(), "zalnerel.db");
+            return System.IO.Path.Combine(GetDatabaseDirectory(), "zalnerel_v2.db");
         }
 
         /// <summary>
