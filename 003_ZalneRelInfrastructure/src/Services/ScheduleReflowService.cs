@@ -29,7 +29,7 @@ public sealed class ScheduleReflowService
             return new ScheduleReflowResult { Success = false, Message = "Course not found." };
 
         var entries = await _dbContext.ScheduleEntries
-            .Where(x => x.CourseInstanceId == courseInstanceId && x.EntryType != ScheduleEntryType.Conflict)
+            .Where(x => x.CourseInstanceId == courseInstanceId)
             .ToListAsync();
 
         var fixedSlots = entries
