@@ -14,10 +14,16 @@ public sealed class ConflictDetectionService
         _dbContextFactory = dbContextFactory;
     }
 
-    public async Task<List<ScheduleConflictViewModel>> GetConflictsAsync()
+    /// <summary>
+    /// Reads through the given context when there is one, so a caller sees its own uncommitted
+    /// changes inside its transaction.
+    /// </summary>
+    public async Task<List<ScheduleConflictViewModel>> GetConflictsAsync(ZalneRelDbContext? callerContext = null)
     {
-        // A fresh context per call keeps this safe to run alongside other callers of the factory.
-        await using var dbContext = await _dbContextFactory.CreateDbContextAsync().ConfigureAwait(false);
+        // Otherwise a fresh context per call keeps this safe to run alongside other callers of
+        // the factory.
+        await using var ownContext = callerContext is null ? await _dbContextFactory.CreateDbContextAsync().ConfigureAwait(false) : null;
+        var dbContext = callerContext ?? ownContext!;
 
         // Only lessons that reference a lesson definition are scanned. Other entry types never
         // produce conflicts.
@@ -90,9 +96,9 @@ public sealed class ConflictDetectionService
     /// Runs the full detection and then filters it, so the cost matches GetConflictsAsync. A
     /// conflict is returned if the course is any of its participants.
     /// </summary>
-    public async Task<List<ScheduleConflictViewModel>> GetConflictsForCourseAsync(Guid courseInstanceId)
+    public async Task<List<ScheduleConflictViewModel>> GetConflictsForCourseAsync(Guid courseInstanceId, ZalneRelDbContext? callerContext = null)
     {
-        var conflicts = await GetConflictsAsync().ConfigureAwait(false);
+        var conflicts = await GetConflictsAsync(callerContext).ConfigureAwait(false);
         return conflicts
             .Where(x => x.CourseInstanceIds.Contains(courseInstanceId))
             .OrderBy(x => x.EntryDate)

@@ -17,10 +17,11 @@ public sealed class ScheduleReflowService
     }
 
     /// <summary>
-    /// Each class group's lessons, in their order (SequenceIndex, then date and slot; lessons
-    /// without an index last), fill the course's slots from StartDate to EndDate on Sunday to
-    /// Thursday, skipping every slot that holds a fixed entry. A lesson keeps its length in slots
-    /// and stays within one day. When the lessons no longer fit before EndDate nothing changes.
+    /// The course's timetable lessons, in the order they stand in now (date, then slot), fill the
+    /// course's slots from StartDate to EndDate on Sunday to Thursday, skipping every slot that
+    /// holds a fixed entry. A lesson keeps its length in slots and stays within one day. Calendar
+    /// lessons (with a ClassGroupId) carry their class's own slot times and stay where they are.
+    /// When the lessons no longer fit before EndDate nothing changes.
     /// </summary>
     public async Task<ScheduleReflowResult> ReflowCourseAsync(Guid courseInstanceId)
     {
@@ -52,36 +53,31 @@ public sealed class ScheduleReflowService
         }
 
         var placements = new List<(ScheduleEntry Entry, DateTime Date, int Slot, int Duration)>();
-        var lessonGroups = entries
-            .Where(x => x.EntryType == ScheduleEntryType.Lesson)
-            .OrderBy(x => x.SequenceIndex ?? int.MaxValue)
-            .ThenBy(x => x.EntryDate)
-            .ThenBy(x => x.SlotNumber)
-            .GroupBy(x => x.ClassGroupId);
+        var lessons = entries
+            .Where(x => x.EntryType == ScheduleEntryType.Lesson && x.ClassGroupId == null)
+            .OrderBy(x => x.EntryDate)
+            .ThenBy(x => x.SlotNumber);
 
-        foreach (var group in lessonGroups)
+        var next = 0;
+        foreach (var lesson in lessons)
         {
-            var next = 0;
-            foreach (var lesson in group)
+            var duration = DurationSlots(course, lesson);
+            // The lesson takes the first free slot from which it has enough free slots in a row
+            // on the same day.
+            while (next < freeSlots.Count && !FitsAt(freeSlots, next, duration))
+                next++;
+
+            if (next >= freeSlots.Count)
             {
-                var duration = EstimateDurationSlots(course, lesson);
-                // The lesson takes the first free slot from which it has enough free slots in a
-                // row on the same day.
-                while (next < freeSlots.Count && !FitsAt(freeSlots, next, duration))
-                    next++;
-
-                if (next >= freeSlots.Count)
+                return new ScheduleReflowResult
                 {
-                    return new ScheduleReflowResult
-                    {
-                        Success = false,
-                        Message = $"The lessons no longer fit before the course end date ({course.EndDate:dd/MM/yyyy}). Nothing was changed."
-                    };
-                }
-
-                placements.Add((lesson, freeSlots[next].Date, freeSlots[next].Slot, duration));
-                next += duration;
+                    Success = false,
+                    Message = $"The lessons no longer fit before the course end date ({course.EndDate:dd/MM/yyyy}). Nothing was changed."
+                };
             }
+
+            placements.Add((lesson, freeSlots[next].Date, freeSlots[next].Slot, duration));
+            next += duration;
         }
 
         var changed = 0;
@@ -125,13 +121,17 @@ public sealed class ScheduleReflowService
     }
 
     /// <summary>
-    /// The entry's length rounded to whole lessons, at least one, as the weekly timetable page
-    /// estimates it.
+    /// The entry's length in slots: the fewest slots from its SlotNumber whose window, breaks
+    /// included, reaches its EndTime; at least one, at most the longest day.
     /// </summary>
-    private static int EstimateDurationSlots(CourseInstance course, ScheduleEntry entry)
+    private static int DurationSlots(CourseInstance course, ScheduleEntry entry)
     {
-        var minutes = (entry.EndTime - entry.StartTime).TotalMinutes;
-        return Math.Max(1, (int)Math.Round(minutes / Math.Max(1, course.LessonDurationMinutes), MidpointRounding.AwayFromZero));
+        var startSlot = Math.Max(1, entry.SlotNumber);
+        var longestDay = Math.Max(course.NormalDaySlotCount, course.ThursdaySlotCount);
+        var duration = 1;
+        while (startSlot + duration <= longestDay && BuildSlotWindow(course, startSlot, duration).End < entry.EndTime)
+            duration++;
+        return duration;
     }
 
     /// <summary>

@@ -5,6 +5,7 @@ using ZalneRel.App.Services;
 using ZalneRel.App.Services.Questionnaires;
 using ZalneRel.Domain.Entities;
 using ZalneRel.Infrastructure.Data;
+using ZalneRel.Infrastructure.Services;
 
 namespace ZalneRel.Tests.App;
 
@@ -67,6 +68,33 @@ public class AppServiceTests : IDisposable
         Assert.All(conflicts, x => Assert.Equal(["Alpha", "Beta"], x.CourseNames));
         Assert.Equal(("Smith", "Room A"), (conflicts[0].ResourceName, conflicts[1].ResourceName));
         Assert.Empty(forGamma);
+    }
+
+    [Fact]
+    public async Task FixedEventSave_CountsTheClashThatTheReflowMakes_InsideTheOpenTransaction()
+    {
+        // As LostTimePage joins them: the fixed entry, the reflow and the conflict check on the
+        // page's scoped context, before the commit.
+        using var db = Db();
+        var day = new DateTime(2026, 3, 1);
+        var alpha = new CourseInstance { CourseName = "Alpha", StartDate = day, EndDate = day };
+        var beta = new CourseInstance { CourseName = "Beta", StartDate = day, EndDate = day };
+        var smith = new Instructor { Name = "Smith" };
+        db.AddRange(alpha, beta, smith);
+        await db.SaveChangesAsync();
+        var lesson = new LessonDefinition { Title = "Leadership", InstructorId = smith.InstructorId };
+        db.Add(lesson);
+        ScheduleEntry Entry(CourseInstance course, int slot, ScheduleEntryType type) => new() { CourseInstanceId = course.CourseInstanceId, LessonDefinitionId = type == ScheduleEntryType.Lesson ? lesson.LessonDefinitionId : null, EntryType = type, EntryDate = day, SlotNumber = slot };
+        db.ScheduleEntries.AddRange(Entry(alpha, 1, ScheduleEntryType.Lesson), Entry(beta, 2, ScheduleEntryType.Lesson));
+        await db.SaveChangesAsync();
+
+        await using var transaction = await db.Database.BeginTransactionAsync();
+        db.ScheduleEntries.Add(Entry(alpha, 1, ScheduleEntryType.Fixed));
+        await db.SaveChangesAsync();
+        await new ScheduleReflowService(db).ReflowCourseAsync(alpha.CourseInstanceId);
+        var conflicts = await _services.GetRequiredService<ConflictDetectionService>().GetConflictsForCourseAsync(alpha.CourseInstanceId, db);
+
+        Assert.Equal(("Instructor", 2), (Assert.Single(conflicts).ConflictType, conflicts[0].SlotNumber));
     }
 
     [Fact]

@@ -81,4 +81,49 @@ public class ScheduleReflowServiceTests
         Assert.Equal(before, Places());
         Assert.DoesNotContain(db.ChangeTracker.Entries(), x => x.State != Microsoft.EntityFrameworkCore.EntityState.Unchanged);
     }
+
+    [Fact]
+    public async Task LessonAcrossTheLongBreak_KeepsItsTwoSlots_AndASecondReflowMovesNothing()
+    {
+        using var folder = new TempFolder();
+        using var db = folder.LegacyContext();
+        var course = Course();
+        course.ShortBreakMinutes = 10;
+        db.CourseInstances.Add(course);
+        // Slots 2-3 are 08:55-09:40 and 10:10-10:55, the long break between them.
+        var twoSlots = Lesson(course, 1, 0, 2);
+        (twoSlots.StartTime, twoSlots.EndTime) = (new TimeSpan(8, 55, 0), new TimeSpan(10, 55, 0));
+        db.ScheduleEntries.AddRange(twoSlots, Lesson(course, 2, 1, 1));
+        await db.SaveChangesAsync();
+
+        var first = await AddFixedAndReflow(db, course, 0, 3);
+        var second = await new ScheduleReflowService(db).ReflowCourseAsync(course.CourseInstanceId);
+
+        Assert.Equal((true, 1, true, 0), (first.Success, first.ChangedEntriesCount, second.Success, second.ChangedEntriesCount));
+        Assert.Equal((1, 1, "08:00", "09:40"), (twoSlots.EntryDate.Day, twoSlots.SlotNumber, twoSlots.StartTime.ToString(@"hh\:mm"), twoSlots.EndTime.ToString(@"hh\:mm")));
+    }
+
+    [Fact]
+    public async Task TimetableLessons_KeepTheirDateAndSlotOrder_AndCalendarLessonsStayPut()
+    {
+        using var folder = new TempFolder();
+        using var db = folder.LegacyContext();
+        var course = Course();
+        course.EndDate = course.StartDate.AddDays(7);
+        db.CourseInstances.Add(course);
+        // Two generated weeks: the weekly page stores the slot number as the SequenceIndex.
+        var week1 = new[] { Lesson(course, 1, 0, 1), Lesson(course, 2, 0, 2) };
+        var week2 = new[] { Lesson(course, 1, 7, 1), Lesson(course, 2, 7, 2) };
+        var calendar = Lesson(course, 1, 0, 1);
+        calendar.ClassGroup = new ClassGroup { CourseInstanceId = course.CourseInstanceId, Name = "Class A" };
+        calendar.EndTime = new TimeSpan(9, 0, 0);
+        db.ScheduleEntries.AddRange([.. week1, .. week2, calendar]);
+        await db.SaveChangesAsync();
+
+        var result = await AddFixedAndReflow(db, course, 0, 1);
+
+        Assert.True(result.Success);
+        Assert.Equal([.. week1, .. week2], db.ScheduleEntries.Where(x => x.ClassGroupId == null && x.EntryType == ScheduleEntryType.Lesson).AsEnumerable().OrderBy(x => x.EntryDate).ThenBy(x => x.SlotNumber));
+        Assert.Equal((1, 1, "08:00", "09:00"), (calendar.EntryDate.Day, calendar.SlotNumber, calendar.StartTime.ToString(@"hh\:mm"), calendar.EndTime.ToString(@"hh\:mm")));
+    }
 }

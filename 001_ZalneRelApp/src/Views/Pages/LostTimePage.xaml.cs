@@ -249,17 +249,21 @@ namespace ZalneRel.App.Views.Pages
                 if (!reflowResult.Success)
                 {
                     await transaction.RollbackAsync();
+                    // The scoped context would otherwise keep tracking the rolled-back entry.
+                    _dbContext.ChangeTracker.Clear();
                     MessageBox.Show(reflowResult.Message, "Reflow error", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
 
                 var conflictPolicy = _conflictPolicyStore.Load();
-                var conflicts = await _conflictDetectionService.GetConflictsForCourseAsync(_selectedCourse.CourseInstanceId);
-                // Conflicts are measured on the reflowed timetable. Only a policy mode of "Strict"
-                // (any case) blocks the save; every other mode commits and then warns.
+                var conflicts = await _conflictDetectionService.GetConflictsForCourseAsync(_selectedCourse.CourseInstanceId, _dbContext);
+                // Conflicts are measured on the reflowed timetable, read through this page's
+                // context inside the open transaction. Only a policy mode of "Strict" (any case)
+                // blocks the save; every other mode commits and then warns.
                 if (conflicts.Any() && string.Equals(conflictPolicy.Mode, "Strict", StringComparison.OrdinalIgnoreCase))
                 {
                     await transaction.RollbackAsync();
+                    _dbContext.ChangeTracker.Clear();
                     MessageBox.Show(
                         $"Operation blocked because conflict policy is STRICT.\n\nDetected conflicts: {conflicts.Count}",
                         "Conflict policy block",
@@ -298,7 +302,9 @@ namespace ZalneRel.App.Views.Pages
             catch (Exception ex)
             {
                 // Validation, database, reflow and audit failures all end here. The transaction is
-                // disposed by the await using, which discards uncommitted work.
+                // disposed by the await using, which discards uncommitted work, and the context
+                // forgets the changes it still tracks.
+                _dbContext.ChangeTracker.Clear();
                 MessageBox.Show(ex.Message, "Unexpected error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
