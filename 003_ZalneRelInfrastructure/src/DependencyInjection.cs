@@ -17,12 +17,12 @@ public static class DependencyInjection
     {
         // Options lifetime is scoped to match the context; the factory below needs its own options
         // registration.
-        services.AddDbContext<ZalneRelDbContext>(options =>
+        services.AddDbContext<Data.ZalneRelDbContext>(options =>
             options.UseSqlite(DatabasePaths.ConnectionString),
             contextLifetime: ServiceLifetime.Scoped,
             optionsLifetime: ServiceLifetime.Scoped);
 
-        services.AddDbContextFactory<ZalneRelDbContext>(options =>
+        services.AddDbContextFactory<Data.ZalneRelDbContext>(options =>
             options.UseSqlite(DatabasePaths.ConnectionString),
             lifetime: ServiceLifetime.Singleton);
 

@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using ZalneRel.Application.Interfaces;
 
 namespace ZalneRel.Infrastructure.Services
@@ -67,8 +68,9 @@ namespace ZalneRel.Infrastructure.Services
                 // something after the first backup.
                 if (File.Exists(_databasePath))
                 {
-                    // FileShare.Read lets other readers keep the file open during the copy, but a
-                    // writer holding it open makes this open fail and the catch reports it.
+                    // Closing the pooled connections writes the WAL back into the file and lets
+                    // the file go, so the copy holds the newest rows.
+                    SqliteConnection.ClearAllPools();
                     await using var sourceStream = new FileStream(_databasePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                     await using var destinationStream = new FileStream(backupFilePath, FileMode.Create, FileAccess.Write, FileShare.None);
                     await sourceStream.CopyToAsync(destinationStream);
@@ -145,10 +147,12 @@ namespace ZalneRel.Infrastructure.Services
                     };
                 }
 
+                // The pooled connections are closed first, so no WAL of theirs overrides the
+                // restored file and none holds it open.
+                SqliteConnection.ClearAllPools();
                 await using var sourceStream = new FileStream(backupFullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 // FileMode.Create truncates the live database before copying, so a copy that fails
-                // partway leaves it incomplete. An open connection that holds the file makes the
-                // open fail instead.
+                // partway leaves it incomplete.
                 await using var destinationStream = new FileStream(_databasePath, FileMode.Create, FileAccess.Write, FileShare.None);
                 await sourceStream.CopyToAsync(destinationStream);
 

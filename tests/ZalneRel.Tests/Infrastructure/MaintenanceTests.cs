@@ -1,5 +1,12 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using ZalneRel.Application.Models;
 using ZalneRel.Application.Services;
+using ZalneRel.Domain.Entities;
+using ZalneRel.Infrastructure;
+using ZalneRelDbContext = ZalneRel.Infrastructure.Data.ZalneRelDbContext;
 using ZalneRel.Infrastructure.Data;
 using ZalneRel.Infrastructure.Services;
 
@@ -10,8 +17,64 @@ namespace ZalneRel.Tests.Infrastructure;
 /// program's (temporary) data folder.
 /// </summary>
 [Collection("AppData")]
-public class MaintenanceTests
+public class MaintenanceTests : IDisposable
 {
+    /// <summary>
+    /// A new legacy database at the program's path, created as the program creates it (in WAL
+    /// mode); the connections that a test leaves in the pool are closed after it.
+    /// </summary>
+    private static DbContextOptions<ZalneRelDbContext> NewLegacyDatabase()
+    {
+        SqliteConnection.ClearAllPools();
+        foreach (var file in Directory.GetFiles(DatabasePaths.DatabaseDirectory, DatabasePaths.DatabaseFileName + "*")) File.Delete(file);
+        var options = new DbContextOptionsBuilder<ZalneRelDbContext>().UseSqlite(DatabasePaths.ConnectionString).Options;
+        using var db = new ZalneRelDbContext(options);
+        db.Database.EnsureCreated();
+        return options;
+    }
+
+    public void Dispose() => SqliteConnection.ClearAllPools();
+
+    [Fact]
+    public async Task BackupAndRestore_WhileAPooledConnectionIsOpen_CopyTheNewestRows()
+    {
+        var options = NewLegacyDatabase();
+        var operations = new OperationsService(new DatabaseMaintenanceService());
+        foreach (var old in operations.GetAvailableBackups()) await operations.DeleteBackupAsync(old.FullPath);
+        using var db = new ZalneRelDbContext(options);
+        var room = new Room { Name = "Backed-up room" };
+        db.Rooms.Add(room);
+        await db.SaveChangesAsync();
+
+        var backup = await operations.CreateBackupAsync();
+        room.Name = "Changed room";
+        await db.SaveChangesAsync();
+        var restore = await operations.RestoreLatestBackupAsync();
+
+        using var check = new ZalneRelDbContext(options);
+        Assert.True(restore.IsSuccess);
+        Assert.Equal("Backed-up room", check.Rooms.Single().Name);
+        Assert.Contains("Backed-up room", File.ReadAllText(backup.FilePath));
+    }
+
+    [Fact]
+    public async Task AddInfrastructure_ResolvesTheReflow_OnTheLegacyDatabase()
+    {
+        NewLegacyDatabase();
+        using var provider = new ServiceCollection().AddInfrastructure(new ConfigurationBuilder().Build()).BuildServiceProvider();
+        using var scope = provider.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ZalneRelDbContext>();
+        var course = new CourseInstance { CourseName = "Alpha", StartDate = new DateTime(2026, 3, 1), EndDate = new DateTime(2026, 3, 1) };
+        db.CourseInstances.Add(course);
+        db.ScheduleEntries.AddRange(
+            new ScheduleEntry { CourseInstanceId = course.CourseInstanceId, EntryType = ScheduleEntryType.Lesson, EntryDate = course.StartDate, SlotNumber = 1 },
+            new ScheduleEntry { CourseInstanceId = course.CourseInstanceId, EntryType = ScheduleEntryType.Fixed, EntryDate = course.StartDate, SlotNumber = 1 });
+        await db.SaveChangesAsync();
+
+        var result = await scope.ServiceProvider.GetRequiredService<ScheduleReflowService>().ReflowCourseAsync(course.CourseInstanceId);
+
+        Assert.Equal((true, 1), (result.Success, result.ChangedEntriesCount));
+    }
     [Fact]
     public async Task Backups_CopyTheLegacyDatabase_RestoreListAndDelete()
     {
