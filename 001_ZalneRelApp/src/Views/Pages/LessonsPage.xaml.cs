@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using ZalneRel.Domain.Entities;
 using ZalneRel.Infrastructure.Data;
 using ZalneRel.App.Services;
+using ZalneRel.App.Views.Windows;
 using Microsoft.EntityFrameworkCore;
 
 namespace ZalneRel.App.Views.Pages;
@@ -168,26 +169,61 @@ public partial class LessonsPage : Page
                 IsActive = true
             };
 
-            _dbContext.LessonDefinitions.Add(lesson);
-            // The audit entry is written only after the save succeeds. If SaveChangesAsync throws,
-            // the catch shows the error and nothing is logged.
-            await _dbContext.SaveChangesAsync();
-
-            await _auditLogger.LogAsync(
-                "CREATE",
-                "Lesson",
-                lesson.LessonDefinitionId.ToString(),
-                $"Created lesson '{lesson.Title}'.");
-
-            MessageBox.Show("Lesson saved successfully.", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
-
-            ResetForm();
-            await LoadLessonsAsync();
+            await AddLessonAsync(lesson);
         }
         catch (Exception ex)
         {
             MessageBox.Show(BuildDetailedExceptionMessage(ex), "Lesson Save Error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
+    }
+
+    /// <summary>
+    /// Opens the add-lesson window and stores its lesson through the same title checks and save
+    /// path as the Save button.
+    /// </summary>
+    private async void AddLessonButton_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new AddLessonWindow { Owner = Window.GetWindow(this) };
+        if (dialog.ShowDialog() != true)
+            return;
+
+        try
+        {
+            var titleError = await ValidateTitleAsync(dialog.CreatedLesson.Title, isUpdate: false);
+            if (titleError != null)
+            {
+                MessageBox.Show(titleError, "Validation", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            await AddLessonAsync(dialog.CreatedLesson);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(BuildDetailedExceptionMessage(ex), "Lesson Save Error", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+
+    /// <summary>
+    /// Stores a new lesson, logs it and returns the page to create mode with the list reloaded.
+    /// </summary>
+    private async Task AddLessonAsync(LessonDefinition lesson)
+    {
+        _dbContext.LessonDefinitions.Add(lesson);
+        // The audit entry is written only after the save succeeds. If SaveChangesAsync throws,
+        // the caller's catch shows the error and nothing is logged.
+        await _dbContext.SaveChangesAsync();
+
+        await _auditLogger.LogAsync(
+            "CREATE",
+            "Lesson",
+            lesson.LessonDefinitionId.ToString(),
+            $"Created lesson '{lesson.Title}'.");
+
+        MessageBox.Show("Lesson saved successfully.", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
+
+        ResetForm();
+        await LoadLessonsAsync();
     }
 
     private async void UpdateLessonButton_Click(object sender, RoutedEventArgs e)
@@ -386,8 +422,9 @@ public partial class LessonsPage : Page
         var selectedInstructorId = GetSelectedInstructorGuidOrNull(LessonInstructorComboBox);
         var selectedRoomId = GetSelectedRoomGuidOrNull(LessonRoomComboBox);
 
-        if (string.IsNullOrWhiteSpace(title))
-            return (false, "Lesson Title is required.", null);
+        var titleError = await ValidateTitleAsync(title, isUpdate);
+        if (titleError != null)
+            return (false, titleError, null);
 
         // Instructor and room ids are re-checked against the database because the combo lists were
         // loaded when the page opened.
@@ -409,20 +446,6 @@ public partial class LessonsPage : Page
                 return (false, "Selected preferred room was not found.", null);
         }
 
-        // The title is compared exactly as trimmed. On update the lesson being edited is excluded,
-        // so saving it with the same title does not count as a duplicate.
-        var duplicateQuery = _dbContext.LessonDefinitions
-            .Where(x => x.Title == title);
-
-        if (isUpdate && _selectedLessonId != null)
-        {
-            duplicateQuery = duplicateQuery.Where(x => x.LessonDefinitionId != _selectedLessonId.Value);
-        }
-
-        var duplicateExists = await duplicateQuery.AnyAsync();
-        if (duplicateExists)
-            return (false, "A lesson with the same title already exists.", null);
-
         // Blank notes are stored as string.Empty, never null.
         var model = new LessonFormModel
         {
@@ -435,6 +458,28 @@ public partial class LessonsPage : Page
         };
 
         return (true, string.Empty, model);
+    }
+
+    /// <summary>
+    /// The title is required and unique; the message of the first check it fails, or null.
+    /// </summary>
+    private async Task<string?> ValidateTitleAsync(string title, bool isUpdate)
+    {
+        if (string.IsNullOrWhiteSpace(title))
+            return "Lesson Title is required.";
+
+        // The title is compared exactly as trimmed. On update the lesson being edited is excluded,
+        // so saving it with the same title does not count as a duplicate.
+        var duplicateQuery = _dbContext.LessonDefinitions
+            .Where(x => x.Title == title);
+
+        if (isUpdate && _selectedLessonId != null)
+        {
+            duplicateQuery = duplicateQuery.Where(x => x.LessonDefinitionId != _selectedLessonId.Value);
+        }
+
+        var duplicateExists = await duplicateQuery.AnyAsync();
+        return duplicateExists ? "A lesson with the same title already exists." : null;
     }
 
     /// <summary>

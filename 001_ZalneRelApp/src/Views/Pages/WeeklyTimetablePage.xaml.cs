@@ -950,7 +950,7 @@ public partial class WeeklyTimetablePage : Page
 
     /// <summary>
     /// Marks the selected lesson lost with the dialog's recovery mode, on the shown entries, and
-    /// records the lost minutes in LostTimeLogs.
+    /// records the lost minutes, the reason and the notes in LostTimeLogs.
     /// </summary>
     private async void MarkLostTimeButton_Click(object sender, RoutedEventArgs e)
     {
@@ -993,7 +993,8 @@ public partial class WeeklyTimetablePage : Page
                         CourseInstanceId = course.CourseInstanceId,
                         Date = ResolveDateFromAcademicDay(selectedWeekRow.WeekStartDate, lost.Day),
                         MinutesLost = Math.Max(1, lost.DurationSlots) * course.LessonDurationMinutes,
-                        Reason = dialog.Reason
+                        // The dialog's notes are kept in the same row, after the reason.
+                        Reason = string.Join(" — ", new[] { dialog.Reason, dialog.Notes }.Where(x => x.Length > 0))
                     });
                 }
 
