@@ -68,7 +68,8 @@ public partial class App : System.Windows.Application
 
             splash.SetStage("Preparing databases...", "Ensuring compatibility database and current datastore are ready.");
             EnsureLegacyDatabaseCreatedAndSeeded();
-            EnsureNewDatabaseMigrated();
+            if (!EnsureNewDatabaseMigrated())
+                return;
 
             splash.SetStage("Checking license...", "Validating local profile and contacting the license server.");
             var licenseStore = Services.GetRequiredService<LicenseProfileStore>();
@@ -500,24 +501,27 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
-    /// Unlike the legacy file, this database is upgraded through EF migrations.
+    /// Unlike the legacy file, this database is upgraded through EF migrations. Returns false when
+    /// the migration failed and the exit is queued.
     /// </summary>
-    private static void EnsureNewDatabaseMigrated()
+    private static bool EnsureNewDatabaseMigrated()
     {
         try
         {
             using var scope = Services.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<Infrastructure.ZalneRelDbContext>();
             db.Database.Migrate();
+            return true;
         }
         catch (Exception ex)
         {
             System.Windows.MessageBox.Show(
                 $"{LocalizationService.Get("Err_MigrationFailed")}\n\n{ex.Message}",
                 LocalizationService.Get("Err_DbError"), MessageBoxButton.OK, MessageBoxImage.Error);
-            // Shutdown only queues the exit; OnStartup continues to the licence check afterwards,
-            // since this method does not throw or return a result.
+            // Shutdown only queues the exit, so OnStartup stops on the false result before the
+            // licence check.
             System.Windows.Application.Current.Shutdown(-1);
+            return false;
         }
     }
 }

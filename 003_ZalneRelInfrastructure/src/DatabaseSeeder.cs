@@ -111,13 +111,12 @@ namespace ZalneRel.Infrastructure
                     });
             }
 
-            // Timetable entries look courses up by code, so they only link to courses already
-            // stored; courses added earlier in this same call are not saved yet and are not found
-            // here.
+            // Timetable entries look courses up by code, first among the courses added earlier in
+            // this same call, which are not saved yet, then among those already stored.
             if (!db.TimetableEntries.Any())
             {
-                var course = db.Courses.FirstOrDefault(x => x.Code == "GALMEVIK-A");
-                var seniorCourse = db.Courses.FirstOrDefault(x => x.Code == "GALMEVIK-B");
+                var course = db.Courses.Local.FirstOrDefault(x => x.Code == "GALMEVIK-A") ?? db.Courses.FirstOrDefault(x => x.Code == "GALMEVIK-A");
+                var seniorCourse = db.Courses.Local.FirstOrDefault(x => x.Code == "GALMEVIK-B") ?? db.Courses.FirstOrDefault(x => x.Code == "GALMEVIK-B");
 
                 // A missing course just skips its entry rather than failing the whole seed.
                 if (course is not null)

@@ -15,12 +15,12 @@ public static class DependencyInjection
     /// </summary>
     public static IServiceCollection AddInfrastructure(this IServiceCollection services, IConfiguration configuration)
     {
-        // Options lifetime is scoped to match the context; the factory below needs its own options
-        // registration.
+        // The options are a singleton, so both the scoped context and the singleton factory below
+        // can take them.
         services.AddDbContext<Data.ZalneRelDbContext>(options =>
             options.UseSqlite(DatabasePaths.ConnectionString),
             contextLifetime: ServiceLifetime.Scoped,
-            optionsLifetime: ServiceLifetime.Scoped);
+            optionsLifetime: ServiceLifetime.Singleton);
 
         services.AddDbContextFactory<Data.ZalneRelDbContext>(options =>
             options.UseSqlite(DatabasePaths.ConnectionString),

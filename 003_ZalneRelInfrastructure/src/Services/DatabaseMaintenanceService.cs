@@ -64,8 +64,7 @@ namespace ZalneRel.Infrastructure.Services
                 var fileName = $"galmevik-backup-{DateTime.UtcNow:yyyyMMdd_HHmmss}.bak";
                 var backupFilePath = Path.Combine(_backupsFolderPath, fileName);
 
-                // A missing database still yields a .bak file, so restore and listing always find
-                // something after the first backup.
+                // A missing database still yields a placeholder file, written below.
                 if (File.Exists(_databasePath))
                 {
                     // Closing the pooled connections writes the WAL back into the file and lets
@@ -83,8 +82,9 @@ namespace ZalneRel.Infrastructure.Services
                     };
                 }
 
-                // This text file carries the .bak extension, so GetAvailableBackups lists it and
-                // RestoreLatestBackupAsync may copy it over the database.
+                // The placeholder is a text file, not a backup: its .txt name keeps it out of
+                // GetAvailableBackups, so RestoreLatestBackupAsync never copies it over the database.
+                backupFilePath = Path.ChangeExtension(backupFilePath, ".txt");
                 await File.WriteAllTextAsync(
                     backupFilePath,
                     "Placeholder backup created because database file does not exist yet.");

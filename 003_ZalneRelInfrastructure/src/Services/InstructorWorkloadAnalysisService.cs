@@ -23,10 +23,10 @@ namespace ZalneRel.Infrastructure.Services
                 {
                     var groupItems = group.ToList();
 
-                    // Days are grouped on the raw name, while DistinctTeachingDays trims and
-                    // ignores case. Ties go to the alphabetically first day name.
+                    // Days are grouped as DistinctTeachingDays counts them, trimmed and ignoring
+                    // case. Ties go to the alphabetically first day name.
                     var busiestDay = groupItems
-                        .GroupBy(x => x.DayName)
+                        .GroupBy(x => x.DayName.Trim(), StringComparer.OrdinalIgnoreCase)
                         .Select(g => new
                         {
                             DayName = g.Key,

@@ -61,4 +61,16 @@ public class TimetableLostTimeServiceTests
         Assert.Equal("Entry A already lost.", Assert.Single(again.Warnings));
         Assert.Equal(0, again.MarkedAsLostCount);
     }
+
+    [Fact]
+    public async Task MarkLostTime_OnADayAfterThursday_LeavesTheRecoveryToTheUser()
+    {
+        var entries = Entries();
+        entries[0].Day = AcademicDay.Friday;
+
+        var result = await new TimetableLostTimeService().MarkLostTimeAsync(Request(entries[0], LostTimeRecoveryMode.FlaggedForRecovery), entries);
+
+        Assert.Equal((1, 1, 0), (result.MarkedAsLostCount, result.ManualCount, result.RecoveryPlannedCount));
+        Assert.Equal("No recovery slot available for A", Assert.Single(result.Warnings));
+    }
 }

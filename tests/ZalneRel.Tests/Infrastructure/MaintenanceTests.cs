@@ -61,7 +61,7 @@ public class MaintenanceTests : IDisposable
     public async Task AddInfrastructure_ResolvesTheReflow_OnTheLegacyDatabase()
     {
         NewLegacyDatabase();
-        using var provider = new ServiceCollection().AddInfrastructure(new ConfigurationBuilder().Build()).BuildServiceProvider();
+        using var provider = new ServiceCollection().AddInfrastructure(new ConfigurationBuilder().Build()).BuildServiceProvider(validateScopes: true);
         using var scope = provider.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<ZalneRelDbContext>();
         var course = new CourseInstance { CourseName = "Alpha", StartDate = new DateTime(2026, 3, 1), EndDate = new DateTime(2026, 3, 1) };
@@ -74,7 +74,10 @@ public class MaintenanceTests : IDisposable
         var result = await scope.ServiceProvider.GetRequiredService<ScheduleReflowService>().ReflowCourseAsync(course.CourseInstanceId);
 
         Assert.Equal((true, 1), (result.Success, result.ChangedEntriesCount));
+        using var fromFactory = provider.GetRequiredService<IDbContextFactory<ZalneRelDbContext>>().CreateDbContext();
+        Assert.Equal(2, fromFactory.ScheduleEntries.Count());
     }
+
     [Fact]
     public async Task Backups_CopyTheLegacyDatabase_RestoreListAndDelete()
     {
@@ -97,6 +100,15 @@ public class MaintenanceTests : IDisposable
         Assert.True((await operations.DeleteBackupAsync(backup.FilePath)).IsSuccess);
         Assert.Empty(operations.GetAvailableBackups());
         Assert.Equal("Selected backup file was not found.", (await operations.RestoreBackupAsync(backup.FilePath)).Message);
+
+        // A backup taken before the database exists is a placeholder that restore never copies.
+        File.Delete(DatabasePaths.DatabaseFullPath);
+        var placeholder = await operations.CreateBackupAsync();
+        File.WriteAllText(DatabasePaths.DatabaseFullPath, "version three");
+        Assert.Equal("No backup file available for restore.", (await operations.RestoreLatestBackupAsync()).Message);
+        Assert.Equal("version three", File.ReadAllText(DatabasePaths.DatabaseFullPath));
+        Assert.Empty(operations.GetAvailableBackups());
+        File.Delete(placeholder.FilePath);
     }
 
     [Fact]

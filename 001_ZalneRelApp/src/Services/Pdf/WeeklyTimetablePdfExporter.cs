@@ -127,8 +127,8 @@ public sealed class WeeklyTimetablePdfExporter
                     {
                         row.Spacing(10);
 
-                        row.AutoItem().Element(c => LegendBox(c, Colors.Green.Lighten3, "OK"));
-                        row.AutoItem().Element(c => LegendBox(c, Colors.Amber.Lighten3, "Warning"));
+                        row.AutoItem().Element(c => LegendBox(c, Colors.Green.Lighten4, "OK"));
+                        row.AutoItem().Element(c => LegendBox(c, Colors.Amber.Lighten4, "Warning"));
                         row.AutoItem().Element(c => LegendBox(c, Colors.Red.Lighten4, "Conflict"));
                         row.AutoItem().Element(c => LegendBox(c, Colors.Grey.Lighten3, "Fixed Event"));
                     });

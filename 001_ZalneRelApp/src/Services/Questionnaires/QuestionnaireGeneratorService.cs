@@ -118,9 +118,13 @@ public sealed class QuestionnaireGeneratorService
                 // Ricavo la NUOVA posizione (0=A, 1=B, 2=C, 3=D) dell'opzione con IsCorrect==true,
                 // partendo dalla sua posizione originale (quella con Options[i].IsCorrect == true)
                 int origIdx = opts.FindIndex(o => o.IsCorrect);
+                // A question with no option flagged correct, or with options that cannot be read,
+                // has no key letter, so generation stops before anything is saved.
+                if (origIdx < 0)
+                    throw new InvalidOperationException(
+                        $"La domanda \"{qt.Text}\" non ha una risposta corretta leggibile: correggila nella banca domande.");
                 // perm[j] is the original index shown at slot j, so the slot holding origIdx
-                // becomes the key letter. If no option is flagged correct, origIdx is -1, newIdx
-                // is -1 and the letter becomes the character before 'A'.
+                // becomes the key letter.
                 int newIdx  = perm.IndexOf(origIdx);   // permutation: nuova posizione j → vecchio indice perm[j]; cerchiamo dove è finito origIdx
                 correctLettersPerQuestion.Add((char)('A' + newIdx));
             }
@@ -183,8 +187,8 @@ public sealed class QuestionnaireGeneratorService
         }
         catch
         {
-            // Unreadable JSON still yields four empty options, so the PDF prints the question with
-            // blank choices and no correct flag.
+            // Unreadable JSON yields four empty options with no correct flag, which Generate
+            // refuses.
             return Enumerable.Range(0, 4).Select(_ => new QuestionOption { Text = "" }).ToList();
         }
     }

@@ -102,10 +102,12 @@ public sealed class AppUpdateService
     private static string NormalizeVersion(string version)
     {
         var raw = version.Trim();
+        // Missing parts become .0, so 1.2.3 and 1.2.3.0 compare equal; Version counts an
+        // undefined part lower than 0.
         var dotCount = raw.Count(c => c == '.');
-        if (dotCount == 1)
+        if (dotCount is 1 or 2)
         {
-            return $"{raw}.0";
+            return raw + string.Concat(Enumerable.Repeat(".0", 3 - dotCount));
         }
 
         return raw;

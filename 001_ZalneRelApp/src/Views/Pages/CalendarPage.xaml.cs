@@ -276,6 +276,9 @@ public partial class CalendarPage : Page
                 // class, slot, date and times; the untracked copy in _moveSource cannot be saved.
                 // First throws if the entry was deleted meanwhile, and the catch reports it.
                 var entry = ctx.ScheduleEntries.First(x => x.ScheduleEntryId == _moveSource.ScheduleEntryId);
+                // The course follows the target class, so a move into another course's calendar
+                // takes that course too.
+                entry.CourseInstanceId = info.Class.CourseInstanceId;
                 entry.ClassGroupId = info.Class.ClassGroupId;
                 entry.SlotNumber = info.Slot;
                 entry.EntryDate = info.Day.Date;

@@ -114,9 +114,9 @@ public partial class CourseSetupPage : Page
         CourseOperationResultTextBlock.Text = result.Message;
         CourseSetupStatusTextBlock.Text = result.IsSuccess ? "Course deleted" : "Delete failed";
 
-        // Delete reloads without restoring the selection, since the deleted code should have no
-        // row. LoadCourses also resets the status and result texts to their defaults.
-        LoadCourses();
+        // The reload keeps the result and status texts; a deleted code has no row left to select,
+        // while a course whose delete failed is selected again.
+        ReloadAndRestoreSelection(selected.CourseCode);
     }
 
     /// <summary>

@@ -24,14 +24,21 @@ public partial class InstructorsPage : Page
     }
 
     /// <summary>
-    /// async void so WPF can await the load from the Loaded event; any exception thrown by the
-    /// query is not caught here. ResetForm runs first so the colour box shows its default before
+    /// async void so WPF can await the load from the Loaded event; an exception thrown by the
+    /// query is shown in a message box. ResetForm runs first so the colour box shows its default before
     /// the grid fills.
     /// </summary>
     private async void InstructorsPage_Loaded(object sender, RoutedEventArgs e)
     {
         ResetForm();
-        await LoadInstructorsAsync();
+        try
+        {
+            await LoadInstructorsAsync();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(BuildDetailedExceptionMessage(ex), "Instructors Load Error", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private async Task LoadInstructorsAsync()

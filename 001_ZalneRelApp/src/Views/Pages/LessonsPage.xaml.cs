@@ -29,10 +29,17 @@ public partial class LessonsPage : Page
         // The combo boxes are filled before ResetForm, because ResetForm selects Guid.Empty and
         // that only matches once the placeholder items exist. Lessons load last so their grid can
         // show instructor and room names.
-        await LoadInstructorsAsync();
-        await LoadRoomsAsync();
-        ResetForm();
-        await LoadLessonsAsync();
+        try
+        {
+            await LoadInstructorsAsync();
+            await LoadRoomsAsync();
+            ResetForm();
+            await LoadLessonsAsync();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(BuildDetailedExceptionMessage(ex), "Lessons Load Error", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private async Task LoadInstructorsAsync()
@@ -258,7 +265,9 @@ public partial class LessonsPage : Page
             lesson.LessonCode = model.LessonCode;
             lesson.ShortCode = model.ShortCode;
             lesson.InstructorId = model.InstructorId;
-            lesson.PreferredRoomId = model.PreferredRoomId;
+            // A room that is no longer active is not in the combo, which then shows no selection;
+            // the lesson keeps that room unless another entry is picked.
+            lesson.PreferredRoomId = LessonRoomComboBox.SelectedValue is null ? lesson.PreferredRoomId : model.PreferredRoomId;
             lesson.Notes = model.Notes;
 
             await _dbContext.SaveChangesAsync();

@@ -44,9 +44,16 @@ namespace ZalneRel.App.Views.Pages
         /// </summary>
         private async void LostTimePage_Loaded(object sender, RoutedEventArgs e)
         {
-            await LoadCoursesAsync();
-            LoadDefaultSlots(false);
-            EntryDatePicker.SelectedDate = DateTime.Today;
+            try
+            {
+                await LoadCoursesAsync();
+                LoadDefaultSlots(false);
+                EntryDatePicker.SelectedDate = DateTime.Today;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Unexpected error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async Task LoadCoursesAsync()

@@ -29,7 +29,7 @@ public partial class RoomsPage : Page
     private async void RoomsPage_Loaded(object sender, RoutedEventArgs e)
     {
         ResetForm();
-        await LoadRoomsAsync();
+        await RunAsync("Rooms Load Error", LoadRoomsAsync);
     }
 
     private async Task LoadRoomsAsync()

@@ -26,6 +26,8 @@ public partial class WeeklyTimetablePage : Page
 
     private TimetableEntryDto? _selectedEntry;
     private MovePreviewResult? _lastMovePreview;
+    // The week that _currentEntries were generated for; the week combo may have changed since.
+    private WeekComboRow? _currentWeek;
 
     public WeeklyTimetablePage(
         IDbContextFactory<ZalneRelDbContext> dbContextFactory,
@@ -48,9 +50,16 @@ public partial class WeeklyTimetablePage : Page
         CourseComboBox.SelectionChanged -= CourseComboBox_SelectionChanged;
         CourseComboBox.SelectionChanged += CourseComboBox_SelectionChanged;
 
-        await LoadInitialDataAsync();
-        LoadMoveDayOptions();
-        ResetSelectionPanel();
+        try
+        {
+            await LoadInitialDataAsync();
+            LoadMoveDayOptions();
+            ResetSelectionPanel();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.ToString(), "Timetable load error", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private async Task LoadInitialDataAsync()
@@ -172,6 +181,7 @@ public partial class WeeklyTimetablePage : Page
 
             _currentEntries = result.Entries.ToList();
             _currentTimeSlots = request.TimeSlots.ToList();
+            _currentWeek = selectedWeekRow;
             _selectedEntry = null;
             _lastMovePreview = null;
 
@@ -345,6 +355,11 @@ public partial class WeeklyTimetablePage : Page
         _lastMovePreview = null;
     }
 
+    /// <summary>
+    /// Any slot change makes the earlier preview outdated too.
+    /// </summary>
+    private void MoveSlotComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e) => _lastMovePreview = null;
+
     private void PreviewMoveButton_Click(object sender, RoutedEventArgs e)
     {
         if (_selectedEntry is null)
@@ -371,8 +386,8 @@ public partial class WeeklyTimetablePage : Page
                 return;
             }
 
-            // If no preview was made, or the day was changed after one, a fresh preview is built
-            // from the current combo values.
+            // If no preview was made, or the day or slot was changed after one, a fresh preview is
+            // built from the current combo values.
             var preview = _lastMovePreview ?? BuildMovePreview();
             if (preview is null)
                 return;
@@ -543,7 +558,7 @@ public partial class WeeklyTimetablePage : Page
         if (CourseComboBox.SelectedItem is not CourseComboRow selectedCourseRow)
             throw new InvalidOperationException("No course selected.");
 
-        if (WeekComboBox.SelectedItem is not WeekComboRow selectedWeekRow)
+        if (_currentWeek is not WeekComboRow selectedWeekRow)
             throw new InvalidOperationException("No week selected.");
 
         var course = GetSelectedCourse();
@@ -552,8 +567,8 @@ public partial class WeeklyTimetablePage : Page
 
         await using var dbContext = await _dbContextFactory.CreateDbContextAsync();
 
-        // Dates are worked out from the week that is selected now. Changing the week combo after
-        // generating would point at another week.
+        // Dates are worked out from the week that was generated, even when the week combo has
+        // changed since.
         var originalDate = ResolveDateFromAcademicDay(selectedWeekRow.WeekStartDate, entry.Day);
         var destinationDate = ResolveDateFromAcademicDay(selectedWeekRow.WeekStartDate, preview.NewDay);
 
@@ -707,10 +722,9 @@ public partial class WeeklyTimetablePage : Page
 
         for (var slotIndex = 1; slotIndex <= maxSlotsInWeek; slotIndex++)
         {
-            // Slot times are built from Sunday, which uses the normal day count. When
-            // ThursdaySlotCount is larger, the extra slot indices fail the capacity check and are
-            // skipped, so the grid may have fewer rows than maxSlotsInWeek.
-            var slotWindow = BuildSlotWindow(course, AcademicDay.Sunday, slotIndex, 1);
+            // Slot times are built from the day with the most slots, so every slot index up to
+            // maxSlotsInWeek gets a row; the times are the same on every day.
+            var slotWindow = BuildSlotWindow(course, course.ThursdaySlotCount > course.NormalDaySlotCount ? AcademicDay.Thursday : AcademicDay.Sunday, slotIndex, 1);
             if (slotWindow is null)
                 continue;
 
@@ -752,7 +766,7 @@ public partial class WeeklyTimetablePage : Page
                 CourseName = string.Empty,
                 Day = MapDayOfWeek(x.EntryDate.DayOfWeek),
                 StartSlotIndex = x.SlotNumber,
-                DurationSlots = Math.Max(1, EstimateDurationSlots(course, x.StartTime, x.EndTime)),
+                DurationSlots = Math.Max(1, EstimateDurationSlots(course, MapDayOfWeek(x.EntryDate.DayOfWeek), x.StartTime, x.EndTime)),
                 LessonTitle = x.Title,
                 InstructorName = instructorName,
                 RoomName = lessonDefinition?.PreferredRoom?.Name ?? string.Empty,
@@ -836,14 +850,15 @@ public partial class WeeklyTimetablePage : Page
         _ => AcademicDay.Sunday
     };
 
-    private static int EstimateDurationSlots(CourseInstance course, TimeSpan start, TimeSpan end)
+    private static int EstimateDurationSlots(CourseInstance course, AcademicDay day, TimeSpan start, TimeSpan end)
     {
-        var totalMinutes = (end - start).TotalMinutes;
-        var durationSlots = Math.Max(1, course.LessonDurationMinutes);
-        // Rounds to the nearest slot with midpoints going up. Example: a 95-minute entry with
-        // 45-minute slots is 2.11, giving 2 slots. The result is at least 1 even for zero or
-        // negative spans.
-        return Math.Max(1, (int)Math.Round(totalMinutes / durationSlots, MidpointRounding.AwayFromZero));
+        // Counts the day's slots that start inside the entry's window, so the breaks between them
+        // are not counted as lessons. Example: with 35-minute lessons and a 30-minute long break
+        // after slot 3, an entry over slots 3 and 4 runs 105 minutes and gives 2 slots. The result
+        // is at least 1 even for zero or negative spans.
+        var slotsInWindow = Enumerable.Range(1, GetSlotCapacity(course, day))
+            .Count(slot => BuildSlotWindow(course, day, slot, 1) is { } window && window.Start >= start && window.Start < end);
+        return Math.Max(1, slotsInWindow);
     }
 
     private static bool Overlaps(int start1, int duration1, int start2, int duration2)
@@ -908,8 +923,8 @@ public partial class WeeklyTimetablePage : Page
     }
 
     /// <summary>
-    /// Exports the shown week as it is on screen: the selected course and week, the current
-    /// entries and slots.
+    /// Exports the shown week as it is on screen: the selected course, the generated week, the
+    /// current entries and slots.
     /// </summary>
     private void ExportPdfButton_Click(object sender, RoutedEventArgs e)
     {
@@ -917,7 +932,7 @@ public partial class WeeklyTimetablePage : Page
         {
             if (_currentEntries.Count == 0 ||
                 CourseComboBox.SelectedItem is not CourseComboRow selectedCourseRow ||
-                WeekComboBox.SelectedItem is not WeekComboRow selectedWeekRow)
+                _currentWeek is not WeekComboRow selectedWeekRow)
             {
                 MessageBox.Show("Nothing to export yet: generate the timetable first.", "Export PDF", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
@@ -957,7 +972,7 @@ public partial class WeeklyTimetablePage : Page
         try
         {
             var course = GetSelectedCourse();
-            if (_selectedEntry is null || course is null || WeekComboBox.SelectedItem is not WeekComboRow selectedWeekRow)
+            if (_selectedEntry is null || course is null || _currentWeek is not WeekComboRow selectedWeekRow)
             {
                 MessageBox.Show("Select a lesson card first.", "Mark Lost Time", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;

@@ -129,8 +129,11 @@ public sealed class TimetableLostTimeService : ITimetableLostTimeService
             AcademicDay.Thursday
         };
 
-        // For a day not in the list, IndexOf returns -1, and the loop then indexes dayOrder[-1].
+        // A day not in the list, Friday or Saturday, comes after Thursday, so no day of the week
+        // is left for the recovery.
         var sourceDayIndex = Array.IndexOf(dayOrder, source.Day);
+        if (sourceDayIndex < 0)
+            return null;
         var maxSlot = 16;
 
         for (var dayIndex = sourceDayIndex; dayIndex < dayOrder.Length; dayIndex++)
