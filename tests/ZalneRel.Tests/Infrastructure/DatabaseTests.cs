@@ -13,7 +13,7 @@ public class DatabaseTests
     /// </summary>
     private static void ApplyAppV2Schema(ZalneRel.Infrastructure.Data.ZalneRelDbContext db)
     {
-        var source = File.ReadAllText(AppDataFolders.RepositoryFile("001_ZalneRelApp/src/App.xaml.cs"));
+        var source = File.ReadAllText(AppDataFolders.RepositoryFile("ZalneRel.App/src/App.xaml.cs"));
         var statements = Regex.Matches(source, "\"((?:CREATE|ALTER) [^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
         Assert.Equal(15, statements.Count);
         foreach (var sql in statements)
