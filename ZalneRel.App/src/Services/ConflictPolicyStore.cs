@@ -60,12 +60,12 @@ public sealed class ConflictPolicyStore
     private static ConflictPolicySettings CreateDefault() =>
         new()
         {
-            Mode = "WarningOnly"
+            Mode = ConflictPolicyModes.WarningOnly
         };
 }
 
 /// <summary>Настройки политики конфликтов. Не имеет зависимостей от WPF или MainWindow.</summary>
 public sealed class ConflictPolicySettings
 {
-    public string Mode { get; set; } = "WarningOnly";
+    public string Mode { get; set; } = ConflictPolicyModes.WarningOnly;
 }

@@ -82,7 +82,7 @@ public partial class CourseSetupPage : Page
             return;
         }
 
-        var result = _courseSetupServiceArchive(selected.CourseCode);
+        var result = ArchiveCourse(selected.CourseCode);
 
         CourseOperationResultTextBlock.Text = result.Message;
         CourseSetupStatusTextBlock.Text = result.IsSuccess ? "Course archived" : "Archive failed";
@@ -173,7 +173,7 @@ public partial class CourseSetupPage : Page
     /// <summary>
     /// This only forwards to the service, passing the course code unchanged.
     /// </summary>
-    private CourseOperationResultDto _courseSetupServiceArchive(string courseCode)
+    private CourseOperationResultDto ArchiveCourse(string courseCode)
     {
         return _courseSetupService.ArchiveCourse(courseCode);
     }

@@ -267,7 +267,7 @@ namespace ZalneRel.App.Views.Pages
                 // Conflicts are measured on the reflowed timetable, read through this page's
                 // context inside the open transaction. Only a policy mode of "Strict" (any case)
                 // blocks the save; every other mode commits and then warns.
-                if (conflicts.Any() && string.Equals(conflictPolicy.Mode, "Strict", StringComparison.OrdinalIgnoreCase))
+                if (conflicts.Any() && string.Equals(conflictPolicy.Mode, ConflictPolicyModes.Strict, StringComparison.OrdinalIgnoreCase))
                 {
                     await transaction.RollbackAsync();
                     _dbContext.ChangeTracker.Clear();
